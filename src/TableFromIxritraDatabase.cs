@@ -192,7 +192,7 @@ namespace Ixritra.Voxi.Serialization
               channels[j].GetUnits(), 1);
             // Units the coordinate system cannot convert come back as the dummy value, and those
             // channels are left unscaled.
-            if (unitConveters[j] == Ixritra.Core.Data.DoubleDummy)
+            if (unitConveters[j] == Ixritra.Core.Data.Dummy.Double)
             {
               unitConveters[j] = 1;
             }
