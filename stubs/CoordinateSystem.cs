@@ -48,12 +48,7 @@ namespace Ixritra.Core
       /// </summary>
       public double ConvertValueToUnit(string unit, double value)
       {
-        double from, to;
-        if (!Metres.TryGetValue(Units, out from) || !Metres.TryGetValue(unit, out to))
-        {
-          return Dummy.Double;
-        }
-        return value * from / to;
+        return Convert(Units, unit, value);
       }
 
       /// <summary>
@@ -61,8 +56,13 @@ namespace Ixritra.Core
       /// </summary>
       public double ConvertValueFromUnit(string unit, double value)
       {
+        return Convert(unit, Units, value);
+      }
+
+      private static double Convert(string fromUnit, string toUnit, double value)
+      {
         double from, to;
-        if (!Metres.TryGetValue(unit, out from) || !Metres.TryGetValue(Units, out to))
+        if (!Metres.TryGetValue(fromUnit, out from) || !Metres.TryGetValue(toUnit, out to))
         {
           return Dummy.Double;
         }

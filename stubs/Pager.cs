@@ -49,6 +49,7 @@ namespace Ixritra.Core
       {
         int equals = statement.IndexOf('=');
         Expression expression = new Expression(statement.Substring(equals + 1).Trim(), ExpressionOptions.IgnoreCaseAtBuiltInFunctions);
+        expression.Parameters["DUMMY"] = Dummy.Double;
         expression.Functions["CLIP"] = args =>
         {
           double value = Convert.ToDouble(args.Evaluate(0));
@@ -70,7 +71,6 @@ namespace Ixritra.Core
         for (int i = 0; i < statements.Count; i++)
         {
           Expression expression = statements[i].Value;
-          expression.Parameters["DUMMY"] = Dummy.Double;
           foreach (KeyValuePair<string, IPager> pager in pagers)
           {
             expression.Parameters[pager.Key] = ((Grid)pager.Value).Cells[cell];
