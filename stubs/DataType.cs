@@ -20,7 +20,6 @@ namespace Ixritra.Core.Data
   public static class Dummy
   {
     public const double Double = -1.0E32;
-    internal const float Float = -1.0E32f;
     internal const int Integer = int.MinValue;
   }
 }

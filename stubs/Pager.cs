@@ -43,8 +43,7 @@ namespace Ixritra.Core
     /// </summary>
     public static void Math(Dictionary<string, IPager> pagers, string command)
     {
-      var statements = new List<KeyValuePair<Grid, Expression>>();
-      var inputs = new List<Grid[]>();
+      var statements = new List<(Grid Target, Expression Expression, Grid[] Inputs)>();
       foreach (string statement in command.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
       {
         int equals = statement.IndexOf('=');
@@ -61,22 +60,21 @@ namespace Ixritra.Core
             return max;
           return value;
         };
-        statements.Add(new KeyValuePair<Grid, Expression>((Grid)pagers[statement.Substring(0, equals).Trim()], expression));
-        inputs.Add(expression.GetParameterNames().Where(pagers.ContainsKey).Select(name => (Grid)pagers[name]).ToArray());
+        statements.Add(((Grid)pagers[statement.Substring(0, equals).Trim()], expression,
+          expression.GetParameterNames().Where(pagers.ContainsKey).Select(name => (Grid)pagers[name]).ToArray()));
       }
 
       Grid first = (Grid)pagers.Values.First();
       for (int cell = 0; cell < first.Cells.Length; cell++)
       {
-        for (int i = 0; i < statements.Count; i++)
+        foreach (var statement in statements)
         {
-          Expression expression = statements[i].Value;
           foreach (KeyValuePair<string, IPager> pager in pagers)
           {
-            expression.Parameters[pager.Key] = ((Grid)pager.Value).Cells[cell];
+            statement.Expression.Parameters[pager.Key] = ((Grid)pager.Value).Cells[cell];
           }
-          bool dummy = inputs[i].Any(input => input.Cells[cell] == Dummy.Double);
-          statements[i].Key.Cells[cell] = dummy ? Dummy.Double : Convert.ToDouble(expression.Evaluate());
+          bool dummy = statement.Inputs.Any(input => input.Cells[cell] == Dummy.Double);
+          statement.Target.Cells[cell] = dummy ? Dummy.Double : Convert.ToDouble(statement.Expression.Evaluate());
         }
       }
     }

@@ -67,7 +67,8 @@ namespace Ixritra.Core
         switch (Type)
         {
           case DataType.FLOAT:
-            return Array.ConvertAll(values, v => v == Dummy.Double ? Dummy.Float : (float)v);
+            // The double dummy narrows to the float dummy.
+            return Array.ConvertAll(values, v => (float)v);
           case DataType.INTEGER:
             return Array.ConvertAll(values, v => v == Dummy.Double ? Dummy.Integer : (int)v);
           default:
