@@ -43,7 +43,7 @@ namespace Ixritra.Core
     /// </summary>
     public static void Math(Dictionary<string, IPager> pagers, string command)
     {
-      var statements = new List<(Grid Target, Expression Expression, Grid[] Inputs)>();
+      var statements = new List<(Grid Target, Expression Expression, (string Name, Grid Grid)[] Inputs)>();
       foreach (string statement in command.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
       {
         int equals = statement.IndexOf('=');
@@ -61,7 +61,7 @@ namespace Ixritra.Core
           return value;
         };
         statements.Add(((Grid)pagers[statement.Substring(0, equals).Trim()], expression,
-          expression.GetParameterNames().Where(pagers.ContainsKey).Select(name => (Grid)pagers[name]).ToArray()));
+          expression.GetParameterNames().Where(pagers.ContainsKey).Select(name => (name, (Grid)pagers[name])).ToArray()));
       }
 
       Grid first = (Grid)pagers.Values.First();
@@ -69,11 +69,11 @@ namespace Ixritra.Core
       {
         foreach (var statement in statements)
         {
-          foreach (KeyValuePair<string, IPager> pager in pagers)
+          foreach (var input in statement.Inputs)
           {
-            statement.Expression.Parameters[pager.Key] = ((Grid)pager.Value).Cells[cell];
+            statement.Expression.Parameters[input.Name] = input.Grid.Cells[cell];
           }
-          bool dummy = statement.Inputs.Any(input => input.Cells[cell] == Dummy.Double);
+          bool dummy = statement.Inputs.Any(input => input.Grid.Cells[cell] == Dummy.Double);
           statement.Target.Cells[cell] = dummy ? Dummy.Double : Convert.ToDouble(statement.Expression.Evaluate());
         }
       }
