@@ -59,11 +59,8 @@ namespace Ixritra.Voxi.Serialization {
             reader.ReadVersion(Array2DVersion);
             uint xCount = reader.ReadUInt32();
             uint yCount = reader.ReadUInt32();
-            // The stored order is only validated; the destination is always set to XY whatever
-            // value was read.
-            reader.ReadArray2DOrder();
-            
-            destination.SetOrder(Array2DOrder.XY);
+            // The stored order is validated and handed on to the destination.
+            destination.SetOrder(reader.ReadArray2DOrder());
             // Order must be set before the dimensions, and both before the table is read, since
             // the destination's data table is filled against them.
             destination.SetDimension(xCount, yCount);

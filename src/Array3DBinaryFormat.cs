@@ -78,11 +78,8 @@ namespace Ixritra.Voxi.Serialization {
             uint xCount = reader.ReadUInt32();
             uint yCount = reader.ReadUInt32();
             uint zCount = reader.ReadUInt32();
-            // The stored order is only validated; the destination is always set to ZYX, the layout
-            // used in VOX.
-            reader.ReadArray3DOrder();
-            
-            destination.SetOrder(Array3DOrder.ZYX);
+            // The stored order is validated and handed on to the destination.
+            destination.SetOrder(reader.ReadArray3DOrder());
             // Order and dimensions are set before ReadTable so the destination can size its data
             // table for xCount * yCount * zCount values.
             destination.SetDimension(xCount, yCount, zCount);

@@ -149,33 +149,38 @@ namespace Ixritra.Voxi.Serialization
 
         public ModelResult[] Generate(Stream inputStream)
         {
-            // Reading fills the parameters, cell spacing, topography and data pagers through the
-            // callbacks; everything below depends on that having happened.
-            ModelBinaryFormat.ReadModel(inputStream, this);
-
-            List<ModelResult> modelList = new List<ModelResult>();
-
-            // Spacing values are stored X first, then Y, then Z in one list, so the count must
-            // equal the sum of the three sizes; for a 10x20x5 model that is 35 values.
-            if (modelCellSpacing.Count != modelData.XSize + modelData.YSize + modelData.ZSize)
+            try
             {
-                throw new SerializationException(Resources.ExceptionMessages.INCORRECT_CELL_SPACING_COUNT);
-            }
+                // Reading fills the parameters, cell spacing, topography and data pagers through the
+                // callbacks; everything below depends on that having happened.
+                ModelBinaryFormat.ReadModel(inputStream, this);
 
-            for (int i = 0; i < voxelNames.Count(); i++)
+                List<ModelResult> modelList = new List<ModelResult>();
+
+                // Spacing values are stored X first, then Y, then Z in one list, so the count must
+                // equal the sum of the three sizes; for a 10x20x5 model that is 35 values.
+                if (modelCellSpacing.Count != modelData.XSize + modelData.YSize + modelData.ZSize)
+                {
+                    throw new SerializationException(Resources.ExceptionMessages.INCORRECT_CELL_SPACING_COUNT);
+                }
+
+                for (int i = 0; i < voxelNames.Count(); i++)
+                {
+                    modelList.Add(CreateVoxelWith(voxelNames[i], pagers[i]));
+                }
+
+                // Must run before CleanupPagers, because the derived results are computed from the
+                // data pagers.
+                AddSpecializedModelResults(modelList);
+
+                return modelList.ToArray();
+            }
+            finally
             {
-                modelList.Add(CreateVoxelWith(voxelNames[i], pagers[i]));
+                // Cleanup, also when reading or writing a voxel file fails
+                CleanupPagers();
+                CleanupTopographyPager();
             }
-
-            // Must run before CleanupPagers, because the derived results are computed from the
-            // data pagers.
-            AddSpecializedModelResults(modelList);
-
-            // Cleanup
-            CleanupPagers();
-            CleanupTopographyPager();
-
-            return modelList.ToArray();
         }
 
         /// <summary>

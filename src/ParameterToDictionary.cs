@@ -28,8 +28,8 @@ namespace Ixritra.Voxi.Serialization
             // Because of that, store the type with the value and convert if needed later.
             if (type != BinaryFormat.IxritraBinaryType.Text)
             {
-                ListOfTypes.Add(name, type);
                 ListOfParameters.Add(name, (T)Convert.ChangeType(value, typeof(T)));
+                ListOfTypes.Add(name, type);
             }
             else
             {

@@ -30,24 +30,12 @@ namespace Ixritra.Voxi.Serialization.Tests
       return path;
     }
 
-    /// <summary>
-    /// Reads the parts of a model stream: parameters, then the cell spacing, topography and data
-    /// tables, passing over the array headers.
-    /// </summary>
-    private static TableCollector[] ReadModel(Stream stream, Dictionary<string, object> parameters)
+    private static ModelCollector ReadModel(Stream stream)
     {
-      var tables = new[] { new TableCollector(), new TableCollector(), new TableCollector() };
-      stream.Position = 16;
-      var destination = new ParameterToDictionary<object>();
-      ParameterBinaryFormat.ReadParameters(stream, destination);
-      foreach (var parameter in destination.ListOfParameters)
-        parameters.Add(parameter.Key, parameter.Value);
-      TableBinaryFormat.ReadTable(stream, tables[0]);
-      stream.Position += 28;
-      TableBinaryFormat.ReadTable(stream, tables[1]);
-      stream.Position += 8 + 32;
-      TableBinaryFormat.ReadTable(stream, tables[2]);
-      return tables;
+      var model = new ModelCollector();
+      stream.Position = 0;
+      ModelBinaryFormat.ReadModel(stream, model);
+      return model;
     }
 
     [Fact]
@@ -59,12 +47,12 @@ namespace Ixritra.Voxi.Serialization.Tests
       var stream = new MemoryStream();
       Conversion.ModelFromIxritraVoxelSet(new[] { density, susceptibility }, stream, parameters, new Dictionary<string, string> { { density, "DENS" } }, null);
 
-      var read = new Dictionary<string, object>();
-      var tables = ReadModel(stream, read);
-      Assert.Equal(stream.Length - 16, stream.Position);
+      var model = ReadModel(stream);
+      var tables = model.Tables;
+      Assert.Equal(stream.Length, stream.Position);
       Assert.Equal(new object[] { 8, 2, 2, 2, 2, 2, 3, 0f, 45f, 100 * 0.3048, 200 * 0.3048, -470 * 0.3048, 50000f, 60f, -5.5f },
         new[] { "NUMELEMENTS", "NUMEASTELEMENTS", "NUMNORTHELEMENTS", "NUMVERTICALELEMENTS", "PHYSTYPE", "NPAR", "NPARGLOBAL",
-          "ELEMSTRIKE", "ELEMDIP", "ORIGINX", "ORIGINY", "ORIGINZ", "GEOFLD", "GEOINCL", "GEODECL" }.Select(name => read[name]));
+          "ELEMSTRIKE", "ELEMDIP", "ORIGINX", "ORIGINY", "ORIGINZ", "GEOFLD", "GEOINCL", "GEODECL" }.Select(name => model.Parameters.ListOfParameters[name]));
       Assert.Equal(new[] { 10, 10, 20, 20, 10, 20 }.Select(size => size * 0.3048), tables[0].Column(0));
       Assert.Equal(Enumerable.Repeat(-470 * 0.3048, 9), tables[1].Column(0));
       Assert.Equal(new[] { "DENS", "susc" }, tables[2].Names);
@@ -82,7 +70,7 @@ namespace Ixritra.Voxi.Serialization.Tests
         topography.Fill(7);
         var stream = new MemoryStream();
         Conversion.ModelFromIxritraVoxelSet(new[] { voxel }, stream, null, null, topography);
-        Assert.Equal(9, ReadModel(stream, new Dictionary<string, object>())[1].Rows.Count(row => (double)row[0] == 7));
+        Assert.Equal(9, ReadModel(stream).Tables[1].Rows.Count(row => (double)row[0] == 7));
       }
       using (IPager topography = Pager.Create(Ixritra.Core.Data.DataType.REAL, 2, 2, 1))
       {
@@ -148,6 +136,16 @@ namespace Ixritra.Voxi.Serialization.Tests
     }
 
     [Fact]
+    public void ModelIsReadInTheOrdersItWasWrittenIn()
+    {
+      var model = new TestModel(new[] { "DENS" }, (column, x, z) => x + 10 * z) { Order = Array3DBinaryFormat.Array3DOrder.XYZ, Order2D = Array2DBinaryFormat.Array2DOrder.YX };
+      var read = ReadModel(WriteModel(model));
+      Assert.Equal(Array2DBinaryFormat.Array2DOrder.YX, read.Order2D);
+      Assert.Equal(Array3DBinaryFormat.Array3DOrder.XYZ, read.Order);
+      Assert.Equal(new[] { 0.0, 1, 10, 11 }, Values(Import(model, "m").Single().fileName));
+    }
+
+    [Fact]
     public void ThreeColumnModelAlsoGivesMagnetizationVoxels()
     {
       // MX, MY and MZ are 3, 4 and 12 but for a dummy MX in the last cell; the field points down.
@@ -179,9 +177,10 @@ namespace Ixritra.Voxi.Serialization.Tests
 
   /// <summary>
   /// A 2x1x2 model as an inversion writes it: origin 100, 200, 50 (the top), cells 10 and 20 in X,
-  /// 5 in Y, 4 and 6 in Z; a column's value at (x, z) comes from the given function.
+  /// 5 in Y, 4 and 6 in Z; a column's value at (x, z) comes from the given function. The values
+  /// are stored in Order, ZYX or XYZ, and a flat 3x2 topography in Order2D.
   /// </summary>
-  public class TestModel : IModelBinaryFormatSource, IArray3DBinaryFormatSource, ITableBinaryFormatSource
+  public class TestModel : IModelBinaryFormatSource, IArray2DBinaryFormatSource, IArray3DBinaryFormatSource, ITableBinaryFormatSource
   {
     public Dictionary<string, object> Parameters = new Dictionary<string, object> { { "ORIGINX", 100.0 }, { "ORIGINY", 200.0 }, { "ORIGINZ", 50.0 } };
     public double[] SizesZ = { 4, 6 };
@@ -200,12 +199,16 @@ namespace Ixritra.Voxi.Serialization.Tests
       get { return new ParameterFromDictionary<object>(Parameters, Parameters.ToDictionary(p => p.Key, p => p.Value is float ? BinaryFormat.IxritraBinaryType.F32 : BinaryFormat.IxritraBinaryType.F64)); }
     }
     public ITableBinaryFormatSource CellSpacing { get { return new TableFromVoxelCollectionCells(new[] { 10.0, 20 }, new[] { 5.0 }, SizesZ); } }
-    public IArray2DBinaryFormatSource Topography { get { return new TableFromTopography(Pager.Create(Ixritra.Core.Data.DataType.REAL, 3, 2, 1)); } }
+    public IArray2DBinaryFormatSource Topography { get { return this; } }
+    public Array2DBinaryFormat.Array2DOrder Order2D { get; set; }
+    public uint XCount2D { get { return 3; } }
+    public uint YCount2D { get { return 2; } }
+    public ITableBinaryFormatSource Data2D { get { return new TableFromTopography(Pager.Create(Ixritra.Core.Data.DataType.REAL, 3, 2, 1)); } }
     public IArray3DBinaryFormatSource Data { get { return this; } }
     public uint XCount { get { return 2; } }
     public uint YCount { get { return 1; } }
     public uint ZCount { get { return 2; } }
-    public Array3DBinaryFormat.Array3DOrder Order { get { return Array3DBinaryFormat.Array3DOrder.ZYX; } }
+    public Array3DBinaryFormat.Array3DOrder Order { get; set; } = Array3DBinaryFormat.Array3DOrder.ZYX;
     ITableBinaryFormatSource IArray3DBinaryFormatSource.Data { get { return this; } }
     public uint NumberOfDataElements { get { return 4; } }
     public uint NumberOfColumns { get { return (uint)columns.Length; } }
@@ -214,10 +217,32 @@ namespace Ixritra.Voxi.Serialization.Tests
 
     public void WriteData(BinaryWriter writer)
     {
-      for (int x = 0; x < 2; x++)
-        for (int z = 0; z < 2; z++)
-          for (int column = 0; column < columns.Length; column++)
-            writer.Write(value(column, x, z));
+      for (int i = 0; i < 4; i++)
+        for (int column = 0; column < columns.Length; column++)
+          writer.Write(Order == Array3DBinaryFormat.Array3DOrder.ZYX ? value(column, i / 2, i % 2) : value(column, i % 2, i / 2));
     }
+  }
+
+  /// <summary>
+  /// Keeps a model as it is read: its parameters, the orders of its two arrays, and its cell
+  /// spacing, topography and data tables.
+  /// </summary>
+  public class ModelCollector : IModelBinaryFormatDestination, IArray2DBinaryFormatDestination, IArray3DBinaryFormatDestination
+  {
+    public ParameterToDictionary<object> Parameters = new ParameterToDictionary<object>();
+    public TableCollector[] Tables = { new TableCollector(), new TableCollector(), new TableCollector() };
+    public Array2DBinaryFormat.Array2DOrder Order2D;
+    public Array3DBinaryFormat.Array3DOrder Order;
+
+    IParameterBinaryFormatDestination IModelBinaryFormatDestination.Parameters { get { return Parameters; } }
+    public ITableBinaryFormatDestination CellSpacing { get { return Tables[0]; } }
+    public IArray2DBinaryFormatDestination Topography { get { return this; } }
+    public IArray3DBinaryFormatDestination Data { get { return this; } }
+    public ITableBinaryFormatDestination Data2D { get { return Tables[1]; } }
+    ITableBinaryFormatDestination IArray3DBinaryFormatDestination.Data { get { return Tables[2]; } }
+    public void SetOrder(Array2DBinaryFormat.Array2DOrder order) { Order2D = order; }
+    public void SetOrder(Array3DBinaryFormat.Array3DOrder order) { Order = order; }
+    public void SetDimension(uint xCount, uint yCount) { }
+    public void SetDimension(uint xCount, uint yCount, uint zCount) { }
   }
 }
