@@ -324,14 +324,12 @@ namespace Ixritra.Voxi.Serialization
         {
             int countX;
             int countY;
-            int countZ;
             double maxZ;
 
             using (var voxel = Voxel.Open(fileName))
             {
                 countX = voxel.SizeX;
                 countY = voxel.SizeY;
-                countZ = voxel.SizeZ;
                 maxZ = voxel.Volume.MaxZ;
             }
 
@@ -416,8 +414,8 @@ namespace Ixritra.Voxi.Serialization
 					return 3;
 				return 0;
 			}
-			if (parameterIndex == 7) return (float)elem_strike;
-			if (parameterIndex == 8) return (float)elem_dip;
+			if (parameterIndex == 7) return elem_strike;
+			if (parameterIndex == 8) return elem_dip;
 			if (parameterIndex == 9) return originX;
 			if (parameterIndex == 10) return originY;
 			if (parameterIndex == 11) return originZ;

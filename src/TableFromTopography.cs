@@ -102,8 +102,7 @@ namespace Ixritra.Voxi.Serialization
 
           foreach (double data in dataArray)
           {
-            double doubleData = (Double)data;
-            BinaryFormat.WriteValue(writer, BinaryFormat.IxritraBinaryType.F64, doubleData);
+            BinaryFormat.WriteValue(writer, BinaryFormat.IxritraBinaryType.F64, data);
           }
         }
       }

@@ -107,8 +107,7 @@ namespace Ixritra.Voxi.Serialization
     {
       foreach (double size in sizes)
       {
-        double doubleSize = (Double)size;
-        BinaryFormat.WriteValue(writer, BinaryFormat.IxritraBinaryType.F64, doubleSize);
+        BinaryFormat.WriteValue(writer, BinaryFormat.IxritraBinaryType.F64, size);
       }
     }
     #endregion

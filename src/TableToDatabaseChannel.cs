@@ -167,7 +167,6 @@ namespace Ixritra.Voxi.Serialization
     /// <param name="indexFileName">path to file containing index data</param>
     private static DataIndexList ReadIndexes(string indexFileName)
     {
-      DataIndexList indexs = new DataIndexList();
       XmlSerializer serializer = new XmlSerializer(typeof(DataIndexList));
       XmlReaderSettings settings = new XmlReaderSettings();
       // DTD processing is prohibited and no resolver is set, so the index XML cannot pull in
@@ -178,9 +177,8 @@ namespace Ixritra.Voxi.Serialization
       using (FileStream fs = new FileStream(indexFileName, FileMode.Open, FileAccess.Read))
       using (XmlReader xmlReader = XmlReader.Create(fs, settings))
       {
-        indexs = (DataIndexList)serializer.Deserialize(xmlReader);
+        return (DataIndexList)serializer.Deserialize(xmlReader);
       }
-      return indexs;
     }
   }
 }
