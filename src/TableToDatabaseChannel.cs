@@ -77,7 +77,7 @@ namespace Ixritra.Voxi.Serialization
       channelOffset += mySize;
     }
 
-    private void FindDataChannels()
+    private void FailIfNoDataChannels()
     {
       if (channels.Count == 0)
       {
@@ -159,7 +159,7 @@ namespace Ixritra.Voxi.Serialization
     /// <param name="reader">binary serialization input stream</param>
     public void ReadData(BinaryReader reader)
     {
-      FindDataChannels();
+      FailIfNoDataChannels();
       LoadDataChannels(reader);
     }
     #endregion
