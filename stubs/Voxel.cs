@@ -21,7 +21,6 @@ namespace Ixritra.Voxi.Data
     double[] CellSizesZ { get; }
     int SizeX { get; }
     int SizeY { get; }
-    int SizeZ { get; }
     Volume Volume { get; }
     ICoordinateSystem GetCoordinateSystem();
     IStatistics GetStatistics();
