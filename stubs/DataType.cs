@@ -26,6 +26,10 @@ namespace Ixritra.Core.Data
 
 namespace Ixritra.Core
 {
+  using System;
+  using System.Collections.Generic;
+  using System.IO;
+  using System.Linq;
   using Ixritra.Core.Data;
   using Ixritra.Voxi.Serialization;
 
@@ -66,6 +70,15 @@ namespace Ixritra.Core
     internal static string FormatValue(double value)
     {
       return value == Dummy.Double ? "*" : value.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// The tokens of each line of a stand-in text file, blank lines and "#" comments left out.
+    /// </summary>
+    internal static IEnumerable<string[]> ReadTokens(string path)
+    {
+      return File.ReadAllLines(path).Select(text => text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+        .Where(tokens => tokens.Length > 0 && !tokens[0].StartsWith("#"));
     }
   }
 }

@@ -146,12 +146,8 @@ namespace Ixritra.Core
         this.save = save;
         Line line = null;
         List<double[]> rows = new List<double[]>();
-        foreach (string[] tokens in File.ReadAllLines(path).Select(text => text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)))
+        foreach (string[] tokens in DataTypes.ReadTokens(path))
         {
-          if (tokens.Length == 0 || tokens[0].StartsWith("#"))
-          {
-            continue;
-          }
           if (tokens[0] == "CHANNEL")
           {
             channels.Add(new Channel

@@ -87,10 +87,8 @@ namespace Ixritra.Core
       public TextVoxel(string path)
       {
         bool inValues = false;
-        foreach (string[] tokens in File.ReadAllLines(path).Select(text => text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)))
+        foreach (string[] tokens in DataTypes.ReadTokens(path))
         {
-          if (tokens.Length == 0 || tokens[0].StartsWith("#"))
-            continue;
           if (inValues)
             values.AddRange(tokens.Select(DataTypes.ParseValue));
           else if (tokens[0] == "VALUES")
